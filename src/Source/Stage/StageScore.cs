@@ -1,5 +1,4 @@
 using Godot;
-using IslandOfCalrator.Global;
 
 namespace IslandOfCalrator.Stage;
 

@@ -2,9 +2,23 @@ using Godot;
 
 namespace IslandOfCalrator.Stage;
 
-public partial class StageTapCatcher : Control {
-	public override void _GuiInput(InputEvent @event) => EmitSignal("RawGuiInput", @event);
+[Tool]
 
-	[Signal]
-	public delegate void RawGuiInputEventHandler(InputEvent @event);
+[GlobalClass]
+public partial class StageTapCatcher : Control
+{
+	[Signal] public delegate void RawGuiInputEventHandler(InputEvent @event);
+	public Vector2 RelativeMousePos;
+	
+	public override void _Process(double delta)
+	{
+		base._Process(delta);
+		RelativeMousePos = GetGlobalMousePosition();
+	}
+	
+	public override void _GuiInput(InputEvent @event)
+	{
+		base._GuiInput(@event);
+		EmitSignalRawGuiInput(@event);
+	}
 }
