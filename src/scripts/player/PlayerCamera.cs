@@ -24,8 +24,7 @@ public partial class PlayerCamera : Camera2D
 
 	private void ZoomAnimation(Vector2 zoom)
 	{
-		// The menu pauses the tree right after zooming out, so the tween goes on while paused
-		Tween tween = CreateTween().SetPauseMode(Tween.TweenPauseMode.Process);
+		Tween tween = CreateTween();
 		tween.TweenProperty(this, "zoom", zoom, ZoomDuration).SetTrans(Tween.TransitionType.Sine).SetEase(Tween.EaseType.Out);
 	}
 }
