@@ -73,6 +73,7 @@ public partial class LorongSekolah : BaseMap
 				.SetEase(Tween.EaseType.Out);
 				tween.Finished += child.QueueFree;
 			}
+			World.World.Instance.InteractionClosable = false;
 			World.World.Instance.UI.Show();
 		}
 	}
