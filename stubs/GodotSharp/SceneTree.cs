@@ -216,7 +216,6 @@ public class SceneTree : GodotObject
 	readonly List<Tween> _tweens = new();
 	readonly MainThreadContext _context = new();
 	long _frames;
-	readonly int _busyAtStart;
 
 	public Window Root { get; }
 	public Node CurrentScene { get; set; }
@@ -235,7 +234,6 @@ public class SceneTree : GodotObject
 		Engine.MaxFps = 0;
 		DisplayServer.WindowSetVsyncMode(DisplayServer.VSyncMode.Enabled);
 		SynchronizationContext.SetSynchronizationContext(_context);
-		_busyAtStart = MainThreadContext.Busy();
 		Root = new Window { Name = "root" };
 		Root.AddToTree(this);
 	}
@@ -256,7 +254,7 @@ public class SceneTree : GodotObject
 	/// <summary>Runs one frame: physics, process, timers, tweens, awaited continuations, deferred calls, then frees.</summary>
 	public void Frame()
 	{
-		_context.WaitForWorkers(_busyAtStart);
+		_context.WaitForWorkers();
 		_frames++;
 		var nodes = Root.Subtree().ToList();
 		foreach (var n in nodes.Where(n => n.CanProcess())) GD.Try(() => n._PhysicsProcess(FrameTime));
@@ -307,14 +305,15 @@ public class SceneTree : GodotObject
 	sealed class MainThreadContext : SynchronizationContext
 	{
 		readonly ConcurrentQueue<(SendOrPostCallback, object)> _queue = new();
-		int _awaiting;
+		int _awaiting, _idle = Busy();
 		public override void OperationStarted() => Interlocked.Increment(ref _awaiting);
 		public override void OperationCompleted() => Interlocked.Decrement(ref _awaiting);
 
 		/// <summary>Work on other threads takes no frame time: while the game awaits, the frame waits for them (a few seconds at most).</summary>
-		public void WaitForWorkers(int busyAtStart)
+		public void WaitForWorkers()
 		{
-			for (int i = 0; i < 2000 && _awaiting > 0 && Busy() > busyAtStart && _queue.IsEmpty; i++) Thread.Sleep(1);
+			if (_awaiting == 0) _idle = Math.Min(_idle, Busy());
+			for (int i = 0; i < 2000 && _awaiting > 0 && Busy() > _idle && _queue.IsEmpty; i++) Thread.Sleep(1);
 		}
 
 		public static int Busy()

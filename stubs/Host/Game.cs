@@ -5,6 +5,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 
 namespace Host;
@@ -18,6 +19,9 @@ public class Game
 	{
 		ProjectSettings.ProjectDir = projectDir ?? FindProject();
 		Tree = new SceneTree();
+		// A new start is a new process: the game's static instances begin empty
+		foreach (var p in typeof(Game).Assembly.GetTypes().SelectMany(t => t.GetProperties(BindingFlags.Static | BindingFlags.Public)))
+			if (p.Name.EndsWith("Instance") && p.CanWrite) p.SetValue(null, null);
 		Scenes.Register();
 		var project = new ConfigFile();
 		project.Load("res://project.godot");
