@@ -91,7 +91,7 @@ public partial class StageSync : Control {
 	
 	public void SpeedSettingLabelCallback(string value) {
 		try {
-			SpeedSettingSlider.SetValueNoSignal(float.Parse(value));
+			SpeedSettingSlider.Value = float.Parse(value);
 			SpeedSettingText.Text = SpeedSettingSlider.Value.ToString();
 		} catch {
 			SpeedSettingText.Text = SpeedSettingSlider.Value.ToString();
@@ -105,7 +105,7 @@ public partial class StageSync : Control {
 	
 	public void OffsetSettingLabelCallback(string value) {
 		try {
-			OffsetSettingSlider.SetValueNoSignal(float.Parse(value));
+			OffsetSettingSlider.Value = float.Parse(value);
 			OffsetSettingText.Text = OffsetSettingSlider.Value.ToString();
 		} catch {
 			OffsetSettingText.Text = OffsetSettingSlider.Value.ToString();
