@@ -10,7 +10,7 @@ using System.Threading;
 namespace Godot;
 
 public enum Error { Ok, Failed, FileNotFound = 7, InvalidParameter = 31, ParseError = 43 }
-public enum PropertyHint { None, Range, Enum, File = 13 }
+public enum PropertyHint { None, Range, File = 13 }
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
 public class ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") : Attribute { }
@@ -164,7 +164,6 @@ public class GodotObject : IDisposable
 {
 	public class MethodName { }
 	public class SignalName { }
-	public class PropertyName { }
 
 	bool _freed;
 	Dictionary<string, List<Callable>> _signals = new();
@@ -196,11 +195,6 @@ public class GodotObject : IDisposable
 	public void Disconnect(StringName signal, Callable callable)
 	{
 		lock (_signals) if (_signals.TryGetValue(signal, out var list)) list.Remove(callable);
-	}
-
-	public bool IsConnected(StringName signal, Callable callable)
-	{
-		lock (_signals) return _signals.TryGetValue(signal, out var list) && list.Contains(callable);
 	}
 
 	public Error EmitSignal(StringName signal, params Variant[] args)

@@ -55,9 +55,6 @@ namespace Godot.Collections
 		readonly List<Variant> _items;
 		public Array() => _items = new();
 		public Array(IEnumerable<Variant> items) => _items = items.ToList();
-		public int Count => _items.Count;
-		public Variant this[int index] { get => _items[index]; set => _items[index] = value; }
-		public void Add(Variant item) => _items.Add(item);
 		public IEnumerator<Variant> GetEnumerator() => _items.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
@@ -67,19 +64,14 @@ namespace Godot.Collections
 		readonly List<T> _items;
 		public Array() => _items = new();
 		public Array(IEnumerable<T> items) => _items = items.ToList();
-		public int Count => _items.Count;
-		public T this[int index] => _items[index];
 		public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
-	public class Dictionary : IEnumerable<KeyValuePair<Variant, Variant>>
+	public class Dictionary
 	{
 		readonly Dictionary<Variant, Variant> _items = new();
 		public Variant this[Variant key] { get => _items[key]; set => _items[key] = value; }
 		public bool ContainsKey(Variant key) => _items.ContainsKey(key);
-		public int Count => _items.Count;
-		public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _items.GetEnumerator();
-		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 }

@@ -70,12 +70,9 @@ public class AnimatedSprite2D : Node2D
 {
 	public StringName Animation { get; set; } = "default";
 	public int Frame { get; set; }
-	public bool IsPlaying() => _playing;
-	bool _playing;
 	public void Play(StringName name = null, float customSpeed = 1, bool fromEnd = false)
 	{
 		if (name != null && name != Animation) { Animation = name; Frame = 0; }
-		_playing = true;
 	}
 }
 
@@ -156,7 +153,6 @@ public class TouchScreenButton : Node2D
 	public event Action Pressed { add => Connect("pressed", new Callable(value)); remove => Disconnect("pressed", new Callable(value)); }
 	public event Action Released { add => Connect("released", new Callable(value)); remove => Disconnect("released", new Callable(value)); }
 	bool _pressed;
-	public bool IsPressed() => _pressed;
 
 	/// <summary>A finger on the button (true) or lifted (false): the signal, and the action pressed or released.</summary>
 	public void Touch(bool pressed)
@@ -201,7 +197,7 @@ public class Control : CanvasItem
 public class Container : Control { }
 public class VBoxContainer : Container { }
 public class Panel : Control { }
-public class ColorRect : Control { public Color Color { get; set; } = new(1, 1, 1); }
+public class ColorRect : Control { }
 public class TextureRect : Control { public Texture2D Texture { get; set; } }
 public class Label : Control { public string Text { get; set; } = ""; }
 
@@ -305,7 +301,6 @@ public static class Input
 	internal static void Reset() => _actions.Clear();
 	public static void ActionPress(StringName action, float strength = 1) => _actions[action] = strength;
 	public static void ActionRelease(StringName action) => _actions.Remove(action);
-	public static bool IsActionPressed(StringName action, bool exactMatch = false) => _actions.ContainsKey(action);
 	public static float GetActionStrength(StringName action, bool exactMatch = false) => _actions.GetValueOrDefault(action);
 
 	public static Vector2 GetVector(StringName negativeX, StringName positiveX, StringName negativeY, StringName positiveY, float deadzone = -1)

@@ -14,7 +14,6 @@ public class Texture2D : Resource { public virtual Vector2 GetSize() => Vector2.
 public class PlaceholderTexture2D : Texture2D { public Vector2 Size { get; set; } public override Vector2 GetSize() => Size; }
 public class AtlasTexture : Texture2D
 {
-	public Texture2D Atlas { get; set; }
 	public Rect2 Region { get; set; }
 	public Rect2 Margin { get; set; }
 	public override Vector2 GetSize() => Region.Size;
@@ -25,7 +24,6 @@ public class ShaderMaterial : Material
 {
 	readonly Dictionary<string, Variant> _parameters = new();
 	public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
-	public Variant GetShaderParameter(StringName param) => _parameters.GetValueOrDefault(param);
 }
 
 public class PackedScene : Resource

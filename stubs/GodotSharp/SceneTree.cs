@@ -13,7 +13,6 @@ public class Node : GodotObject
 	{
 		public static readonly StringName AddChild = "AddChild";
 		public static readonly StringName MoveChild = "MoveChild";
-		public static readonly StringName QueueFree = "QueueFree";
 	}
 	public new class SignalName : GodotObject.SignalName
 	{

@@ -33,7 +33,6 @@ public class Tween : RefCounted
 
 	public Tween Parallel() { _parallel = true; return this; }
 	public void Kill() => _running = false;
-	public bool IsValid() => _running;
 
 	/// <summary>Moves the tween on by one frame, if its node processes; false once it has ended.</summary>
 	internal bool Step(double delta)

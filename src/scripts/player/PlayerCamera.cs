@@ -22,6 +22,9 @@ public partial class PlayerCamera : Camera2D
 
 	public void ZoomOutAnimation() => ZoomAnimation(ZoomOutLevel);
 
+	/// <summary>
+	/// The camera processes always, so the zoom out goes on while the menu pauses the tree.
+	/// </summary>
 	private void ZoomAnimation(Vector2 zoom)
 	{
 		Tween tween = CreateTween();
