@@ -60,11 +60,7 @@ public class Node : GodotObject
 		node.Name ??= forceReadableName ? node.GetType().Name : $"@{node.GetType().Name}@{Interlocked.Increment(ref _ids)}";
 		_children.Add(node);
 		node._parent = this;
-		if (_tree != null)
-		{
-			node.Enter(_tree);
-			node.PropagateReady();
-		}
+		if (_tree != null) node.AddToTree(_tree);
 	}
 
 	public void RemoveChild(Node node)
