@@ -87,7 +87,7 @@ public readonly struct Variant
 		if (Obj == null) return t.IsValueType ? Activator.CreateInstance(t) : null;
 		if (t.IsInstanceOfType(Obj)) return Obj;
 		if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(Obj));
-		if (t == typeof(string)) return Obj is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : Obj.ToString();
+		if (t == typeof(string)) return ToString();
 		if (t == typeof(StringName)) return new StringName(Obj.ToString());
 		if (t == typeof(NodePath)) return new NodePath(Obj.ToString());
 		if (t == typeof(string[]) && Obj is Collections.Array a) return a.Select(v => v.AsString()).ToArray();
@@ -136,7 +136,6 @@ public readonly struct Callable
 	internal Callable(Delegate d) { _target = null; _method = null; _delegate = d; }
 
 	public GodotObject Target => _target ?? _delegate?.Target as GodotObject;
-	public StringName Method => _method ?? _delegate?.Method.Name;
 
 	public static Callable From(Action action) => new(action);
 	public static Callable From<TResult>(Func<TResult> func) => new(func);
@@ -145,8 +144,7 @@ public readonly struct Callable
 	public Variant Call(params Variant[] args)
 	{
 		if (_delegate is Action<Variant[]> raw) { raw(args); return default; }
-		var d = _delegate;
-		if (d != null) return Variant.Of(GodotObject.Invoke(d.Method, d.Target, args, values => d.DynamicInvoke(values)));
+		if (_delegate != null) return Variant.Of(GodotObject.Invoke(_delegate.Method, _delegate.Target, args));
 		return _target.Call(_method, args);
 	}
 
@@ -228,7 +226,7 @@ public class GodotObject : IDisposable
 	{
 		foreach (var n in Names(name))
 		{
-			var m = (MemberInfo)t.GetProperty(n, All) ?? t.GetField(n, All);
+			var m = (MemberInfo)t.GetProperty(n, All);
 			for (var b = t; m == null && b != null; b = b.BaseType) m = b.GetField(n, All);
 			if (m != null) return m;
 		}
@@ -239,14 +237,14 @@ public class GodotObject : IDisposable
 		.SelectMany(n => t.GetMethods(All).Where(m => m.Name == n && !m.IsGenericMethodDefinition))
 		.FirstOrDefault(m => { var ps = m.GetParameters(); return argc <= ps.Length && argc >= ps.Count(p => !p.IsOptional); });
 
-	internal static object Invoke(MethodInfo m, object target, Variant[] args, Func<object[], object> call = null)
+	internal static object Invoke(MethodInfo m, object target, Variant[] args)
 	{
 		var ps = m.GetParameters();
 		var values = new object[ps.Length];
 		for (int i = 0; i < ps.Length; i++)
 			values[i] = i < args.Length ? args[i].To(ps[i].ParameterType)
 				: ps[i].HasDefaultValue && ps[i].DefaultValue != null ? ps[i].DefaultValue : new Variant().To(ps[i].ParameterType);
-		try { return call != null ? call(values) : m.Invoke(target, values); }
+		try { return m.Invoke(target, values); }
 		catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(e.InnerException); throw; }
 	}
 
