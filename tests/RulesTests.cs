@@ -18,13 +18,20 @@ public class RulesTests : GameTest
 		return stage;
 	}
 
+	/// <summary>A new stage's note generator, and the list its judged taps go to.</summary>
+	(StageGenerator, List<Tap>) NewGeneratorAndItsTaps()
+	{
+		var generator = NewStageWorld().StageGeneratorInstance;
+		var taps = new List<Tap>();
+		generator.Tapped += taps.Add;
+		return (generator, taps);
+	}
+
 	[Fact]
 	public void TapsAreJudgedByTheDistanceToTheLineTimesTheSpeedScale()
 	{
 		Start();
-		var generator = NewStageWorld().StageGeneratorInstance;
-		var taps = new List<Tap>();
-		generator.Tapped += taps.Add;
+		var (generator, taps) = NewGeneratorAndItsTaps();
 		foreach (var (scale, distance) in new[] { (1f, 5f), (1f, 20f), (1f, 40f), (1f, 41f), (2f, 10f), (2f, 40f), (2f, 80f), (2f, 81f) })
 		{
 			Config.Instance.NoteSpeedScale = scale;
@@ -40,9 +47,7 @@ public class RulesTests : GameTest
 	public void ATapTakesANoteOfItsHalfAndANoteLetPastTheLineIsMissed()
 	{
 		Start();
-		var generator = NewStageWorld().StageGeneratorInstance;
-		var taps = new List<Tap>();
-		generator.Tapped += taps.Add;
+		var (generator, taps) = NewGeneratorAndItsTaps();
 		// The sync generator's notes come every two seconds, the first one on the left
 		var sync = new StageSync.SyncGenerator { Instance = generator, _Instantiated = (int)Time.GetTicksMsec() - 1990 };
 		generator.Generator = sync;

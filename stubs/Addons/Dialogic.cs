@@ -48,8 +48,9 @@ public partial class DialogicGameHandler : Node
 				GetNode("/root/" + m.Groups[1].Value).Call(m.Groups[2].Value, Regex.Matches(m.Groups[3].Value, "\"([^\"]*)\"").Select(a => (Variant)a.Groups[1].Value).ToArray());
 			else if ((m = Regex.Match(line, @"^(\w+): (.*)$")).Success)
 			{
-				var speaker = Portraits.Joined.FirstOrDefault(c => c.DisplayName == m.Groups[1].Value);
-				Styles.SetText(speaker?.Portrait is { Length: > 0 } p ? $"{m.Groups[1].Value} ({p}): {VAR.Expand(m.Groups[2].Value)}" : $"{m.Groups[1].Value}: {VAR.Expand(m.Groups[2].Value)}");
+				string name = m.Groups[1].Value;
+				var speaker = Portraits.Joined.FirstOrDefault(c => c.DisplayName == name);
+				Styles.SetText($"{(speaker?.Portrait is { Length: > 0 } p ? $"{name} ({p})" : name)}: {VAR.Expand(m.Groups[2].Value)}");
 				return;
 			}
 		}

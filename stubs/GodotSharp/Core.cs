@@ -264,13 +264,11 @@ public class GodotObject : IDisposable
 		if (name.Contains(':'))
 		{
 			var parts = name.Split(':', 2);
-			return Variant.Of(SubValue(Get(parts[0]).Obj, parts[1]));
+			var outer = Get(parts[0]).Obj;
+			return Variant.Of(GetMember(FindMember(outer.GetType(), parts[1]), outer));
 		}
-		switch (FindMember(GetType(), name))
-		{
-			case PropertyInfo p: return Variant.Of(p.GetValue(this));
-			case FieldInfo f: return Variant.Of(f.GetValue(this));
-		}
+		var member = FindMember(GetType(), name);
+		if (member != null) return Variant.Of(GetMember(member, this));
 		if (Names(name).Any(n => GetType().GetMethods(All).Any(m => m.Name == n)))
 			return new Callable(this, name);
 		return _Get(property);
@@ -293,9 +291,9 @@ public class GodotObject : IDisposable
 		else if (!_Set(property, value)) GD.PrintErr($"Property '{name}' not found in {GetType().Name}");
 	}
 
-	static object SubValue(object o, string name) => FindMember(o.GetType(), name) switch
+	static object GetMember(MemberInfo m, object target) => m switch
 	{
-		PropertyInfo p => p.GetValue(o), FieldInfo f => f.GetValue(o), _ => null,
+		PropertyInfo p => p.GetValue(target), FieldInfo f => f.GetValue(target), _ => null,
 	};
 
 	static void SetMember(MemberInfo m, object target, Variant value)
