@@ -51,6 +51,9 @@ public class StageTests : GameTest
 
 		Do($"press {Song1}/PreviewPlayButton", "wait 0.5", $"tab {Selector}/AlbumsBar 1");
 		Assert.Equal((false, "HalamanSekolah"), (preview.Playing, MusicClip));
+
+		Do($"tab {Selector}/AlbumsBar 0", $"click {Song1}", $"press {Song1}/PreviewPlayButton", "wait 0.5", $"press {Selector}/Header/EnterButton", "wait 2.5");
+		Assert.Equal(("1_main_menu_ost", "Silent"), (Stage.Id, MusicClip));
 	}
 
 	[Fact]

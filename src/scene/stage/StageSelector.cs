@@ -34,6 +34,9 @@ namespace IslandOfCalrator.Stage {
 			if(SelectedSong == null || string.IsNullOrEmpty(SelectedSong.Id))
 				return;
 
+			if(PreviewPlaying != null)
+				StopPreview(PreviewPlaying);
+
 			Main.Main.Instance.RequestStageWorld(SelectedSong.Id);
 		}
 
