@@ -42,6 +42,7 @@ public abstract class GameTest : IDisposable
 	protected T Get<T>(string path) where T : class => Game.Get<T>(path);
 	protected World.World CurrentWorld => World.World.Instance;
 	protected Vector2 PlayerPosition => CurrentWorld.Map.Player.Position;
+	protected string MusicClip => ((AudioStreamPlaybackInteractive)Main.Main.Instance.MusicPlayer.GetStreamPlayback()).CurrentClip;
 
 	public void Dispose()
 	{

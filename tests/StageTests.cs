@@ -12,7 +12,6 @@ public class StageTests : GameTest
 	const string Tabs = Prompts + "/StagePrompt/Tabs", Selector = Tabs + "/StageSelector", Song1 = Selector + "/Albums/Album1/1_main_menu_ost";
 	const string Sync = Tabs + "/StageSync", CatcherPath = StageWorldPath + "/StageTapCatcher";
 
-	string MusicClip => ((AudioStreamPlaybackInteractive)Main.Main.Instance.MusicPlayer.GetStreamPlayback()).CurrentClip;
 	StageWorld Stage => StageWorld.Instance;
 
 	void EnterStage(string album, string song)

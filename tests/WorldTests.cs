@@ -7,8 +7,6 @@ namespace IslandOfCalrator.Tests;
 /// <summary>Start, the menu, walking between the maps, the window resized.</summary>
 public class WorldTests : GameTest
 {
-	string MusicClip => ((AudioStreamPlaybackInteractive)Main.Main.Instance.MusicPlayer.GetStreamPlayback()).CurrentClip;
-
 	void AssertAt(string map, float x, float y)
 	{
 		Assert.Equal(map, (string)CurrentWorld.Map.Name);
