@@ -22,8 +22,8 @@ public class AtlasTexture : Texture2D
 public class Material : Resource { }
 public class ShaderMaterial : Material
 {
-	readonly Dictionary<string, Variant> _parameters = new();
-	public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
+	/// <summary>Stand-in: nothing is drawn, so a parameter has no effect.</summary>
+	public void SetShaderParameter(StringName param, Variant value) { }
 }
 
 public class PackedScene : Resource
