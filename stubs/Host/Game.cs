@@ -19,8 +19,9 @@ public class Game
 	{
 		ProjectSettings.ProjectDir = projectDir ?? FindProject();
 		Tree = new SceneTree();
+		var types = typeof(Game).Assembly.GetTypes();
 		// A new start is a new process: the game's static instances begin empty
-		foreach (var p in typeof(Game).Assembly.GetTypes().SelectMany(t => t.GetProperties(BindingFlags.Static | BindingFlags.Public)))
+		foreach (var p in types.SelectMany(t => t.GetProperties(BindingFlags.Static | BindingFlags.Public)))
 			if (p.Name.EndsWith("Instance") && p.CanWrite) p.SetValue(null, null);
 		Scenes.Register();
 		var project = new ConfigFile();
@@ -29,7 +30,7 @@ public class Game
 		{
 			var file = Path.GetFileNameWithoutExtension(((string)project.GetValue("autoload", name)).TrimStart('*'));
 			var typeName = string.Concat(file.Split('_').Select(p => char.ToUpperInvariant(p[0]) + p[1..]));
-			var type = typeof(Game).Assembly.GetTypes().First(t => t.Name == typeName && t.IsSubclassOf(typeof(Node)));
+			var type = types.First(t => t.Name == typeName && t.IsSubclassOf(typeof(Node)));
 			var node = (Node)Activator.CreateInstance(type);
 			node.Name = name;
 			Tree.Root.AddChild(node);
