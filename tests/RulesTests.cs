@@ -109,7 +109,7 @@ public class RulesTests : GameTest
 	}
 
 	[Fact]
-	public void ChartNotesComeAtTheirTimesOnBothSidesAndATappedNoteIsNotFetchedAgain()
+	public void ChartNotesComeAtTheirTimesOnBothSidesUpToTheLastBarAndATappedNoteIsNotFetchedAgain()
 	{
 		Start();
 		var stage = NewStageWorld();
@@ -127,6 +127,10 @@ public class RulesTests : GameTest
 
 		stage.StageGeneratorInstance.HandleNoteTap(notes[1]);
 		Assert.Equal([2000, 3000], generator.FetchNotes(-1000, 3000).Select(n => n.TimeFrame));
+
+		// A chart of one bar with a note at its start: past that bar no notes come
+		chart.Parse("{\"tempo\":120,\"tracks\":[{\"bars\":[{\"notes\":[{\"pos\":0,\"markers\":[\"left\"]}]}]}]}");
+		Assert.Equal([0], generator.FetchNotes(-1000, 6000).Select(n => n.TimeFrame));
 	}
 
 	[Fact]

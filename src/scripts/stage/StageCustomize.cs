@@ -27,7 +27,7 @@ public partial class StageCustomize : Control
         foreach (Control skin in Carousel.GetChildren(false).Cast<Control>())
         {
             if (!skin.Visible)
-				return;
+				continue;
             float diff = Mathf.Abs(-80 - skin.Position.X);
             skin.SelfModulate = new Color(1f, 1f, 1f, Mathf.Max(0, (300f - diff) / 300f));
         }

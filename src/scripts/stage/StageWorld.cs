@@ -134,9 +134,9 @@ public partial class StageWorld : Node2D
 			// Sixteenth Notes to look at.
 			System.Collections.Generic.List<StageNote> Notes = [];
 			for (int i = barFrom; i <= barTo; i++) {
-				if (i < 0)
+				if (i < 0 || i >= Bars.Length)
 					continue;
-				StageMBOYMap.StageMBOYMapTrackBar CurrentBar = Bars[Mathf.Min(i, Bars.Length - 1)];
+				StageMBOYMap.StageMBOYMapTrackBar CurrentBar = Bars[i];
 				// Calculating note timing and whatnot.
 				int thisBar = i * 16;
 				// If relativeBarFrom < thisBar, the range starts before this bar, and thus shouldn't check for min bound.
