@@ -21,7 +21,7 @@ namespace IslandOfCalrator.Main;
 			ButtonLabel = GetNode<Label>("Label");
 			ButtonLabelScale = ButtonLabel.Scale;
 
-			TextureNormal = (Texture2D) ((Resource) TextureNormal).Duplicate();
+			TextureNormal = (Texture2D) TextureNormal.Duplicate();
 			DefaultMargin = ((AtlasTexture) TextureNormal).Margin;
 
 			ButtonDown += OnButtonDown;

@@ -61,7 +61,7 @@ public partial class PromptManager : Control
         if (i == -1)
         {
             CallDeferred(Node.MethodName.AddChild, [t]);
-            onInstantiate((T)(object)t);
+            onInstantiate((T)t);
         }
         else
         {

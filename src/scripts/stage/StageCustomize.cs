@@ -1,5 +1,4 @@
 using Godot;
-using System.Linq;
 
 namespace IslandOfCalrator.Stage;
 
@@ -24,7 +23,7 @@ public partial class StageCustomize : Control
 
 	public override void _Process(double _delta)
     {
-        foreach (Control skin in Carousel.GetChildren(false).Cast<Control>())
+        foreach (Control skin in Carousel.GetChildren(false))
         {
             if (!skin.Visible)
 				continue;

@@ -122,7 +122,7 @@ public partial class StageGenerator : Control
         }
 
         var fetchFromTimeFrame = Notes.Count > 0 ? Notes.Last().TimeFrame : currentTimeFrame;
-        var notes = Generator.FetchNotes(fetchFromTimeFrame, (int)endTimeFrame);
+        var notes = Generator.FetchNotes(fetchFromTimeFrame, endTimeFrame);
         GenerateNotes(notes, currentTimeFrame, endTimeFrame);
     }
 
@@ -133,7 +133,7 @@ public partial class StageGenerator : Control
         var currentTimeFrame = Generator.CurrentTimeFrame() + NoteOffset;
         var endTimeFrame = (int)Mathf.Floor(currentTimeFrame + 1000 + NoteSpeedOffset);
 
-        var notes = Generator.FetchNotes(currentTimeFrame, (int)endTimeFrame);
+        var notes = Generator.FetchNotes(currentTimeFrame, endTimeFrame);
 
         foreach (var note in Notes)
         {
