@@ -157,11 +157,7 @@ public partial class Main : Control
 		Tween tween = BlackScreenShow();
 
 		// ワールドを非同期で読み込み
-		Task<World.World> loader = Task.Run(() =>
-		{
-			World.World world = WorldScene.Instantiate<World.World>();
-			return world;
-		});
+		Task<World.World> loader = Task.Run(() => WorldScene.Instantiate<World.World>());
 
 		// ポーズ
 		GetTree().Paused = true;

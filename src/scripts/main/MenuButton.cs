@@ -34,7 +34,6 @@ namespace IslandOfCalrator.Main;
 
 		public void OnButtonDown()
 		{
-			var label = ButtonLabel;
 			var texture = (AtlasTexture) TextureNormal;
 			var tween = CreateTween();
 
@@ -43,7 +42,7 @@ namespace IslandOfCalrator.Main;
 				.SetCustomInterpolator(Callable.From<float, float>(val => ButtonInterpolation(3, val)))
 				.SetEase(Tween.EaseType.Out);
 
-			tween.Parallel().TweenProperty(label, "scale", new Vector2(-0.1f, -0.1f), 0.02f).AsRelative()
+			tween.Parallel().TweenProperty(ButtonLabel, "scale", new Vector2(-0.1f, -0.1f), 0.02f).AsRelative()
 				.SetTrans(Tween.TransitionType.Quad)
 				.SetEase(Tween.EaseType.Out);
 
@@ -56,7 +55,6 @@ namespace IslandOfCalrator.Main;
 
 		public void OnButtonUp()
 		{
-			var label = ButtonLabel;
 			var texture = (AtlasTexture) TextureNormal;
 			var tween = CreateTween();
 
@@ -65,7 +63,7 @@ namespace IslandOfCalrator.Main;
 				.SetCustomInterpolator(Callable.From<float, float>(val => ButtonInterpolation(3, val)))
 				.SetEase(Tween.EaseType.In);
 
-			tween.Parallel().TweenProperty(label, "scale", ButtonLabelScale, 0.04f)
+			tween.Parallel().TweenProperty(ButtonLabel, "scale", ButtonLabelScale, 0.04f)
 				.SetTrans(Tween.TransitionType.Quad)
 				.SetEase(Tween.EaseType.In);
 

@@ -85,7 +85,7 @@ public partial class Config : Node
 		// debug
 		bool vsync = DisplayServer.WindowGetVsyncMode() == DisplayServer.VSyncMode.Enabled;
 		UseVsync = (bool)ConfigSaver.GetValue("debug", nameof(UseVsync).ToSnakeCase(), vsync);
-		int maxFPS = Engine.MaxFps; MaxFPS = (int)ConfigSaver.GetValue("debug", nameof(MaxFPS).ToSnakeCase(), maxFPS);
+		MaxFPS = (int)ConfigSaver.GetValue("debug", nameof(MaxFPS).ToSnakeCase(), Engine.MaxFps);
 		DebugMenu = (int)ConfigSaver.GetValue("debug", nameof(DebugMenu).ToSnakeCase(), 0);
 	}
 	private float _lastSaveTime = 0;

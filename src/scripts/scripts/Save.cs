@@ -44,9 +44,8 @@ public partial class Save : Node
 		var timeline = dialogic.CurrentTimeline;
 		if (timeline.VariantType != Variant.Type.Nil)
 		{
-			var portraits = dialogic.DialogicNode.Get("Portraits");
-			var portraitsObj = portraits.AsGodotObject();
-			var chars = portraitsObj.Call("get_joined_characters").AsGodotArray();
+			var portraits = dialogic.DialogicNode.Get("Portraits").AsGodotObject();
+			var chars = portraits.Call("get_joined_characters").AsGodotArray();
 			GodotObject udinChar = null;
 			foreach (var charResource in chars)
 			{
@@ -54,7 +53,7 @@ public partial class Save : Node
 				if (displayName.AsString() == "Udin") { udinChar = charResource.AsGodotObject(); break; }
 			}
 			if (udinChar == null) return;
-			portraitsObj.Call("change_character_portrait", udinChar, portrait);
+			portraits.Call("change_character_portrait", udinChar, portrait);
 		}
 	}
 

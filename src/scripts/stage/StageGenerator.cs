@@ -61,7 +61,7 @@ public partial class StageGenerator : Control
     public StageNote NewNote(int TimeFrame, bool leftOrRight, bool moveLeftOrRight)
     {
         var note = StageNoteScene.Instantiate<StageNote>();
-        note.Position = new Vector2(400, 96);
+        note.Position = new Vector2(CenterLine, 96);
         note.TimeFrame = TimeFrame;
         note.SetLeftOrRight(leftOrRight);
         note.SetMoveLeftOrRight(moveLeftOrRight);
