@@ -14,7 +14,7 @@ public partial class LorongSekolah : BaseMap
 	[Export]
 	public PackedScene[] InteractionScenes;
 
-	public struct MapGate
+	public new struct MapGate
 	{
 		public const string GateA = "lorong_sekolah_gate_a";
 		public const string GateB = "lorong_sekolah_gate_b";

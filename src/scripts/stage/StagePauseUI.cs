@@ -51,8 +51,8 @@ public partial class StagePauseUI : CanvasLayer
 		else if (PausedOriginalTime < 0)
 		{
 			AudioStreamPlayer StreamPlayer = StageWorld.Instance.StageStreamPlayer;
-			AudioStream S = StreamPlayer.Stream;
-			StreamPlayer.Stop(); StreamPlayer.Stream = S;
+			AudioStream Stream = StreamPlayer.Stream;
+			StreamPlayer.Stop(); StreamPlayer.Stream = Stream;
 			StageWorld.PlayGenerator Generator = (StageWorld.PlayGenerator)StageWorld.Instance.StageGeneratorInstance.Generator;
 			SceneTreeTimer Timer = GetTree().CreateTimer(1, false);
 			Timer.Timeout += () => { if (Generator.Timer == Timer) StreamPlayer.Play(0); };
@@ -61,8 +61,8 @@ public partial class StagePauseUI : CanvasLayer
 		else
 		{
 			AudioStreamPlayer StreamPlayer = StageWorld.Instance.StageStreamPlayer;
-			AudioStream S = StreamPlayer.Stream;
-			StreamPlayer.Stop(); StreamPlayer.Stream = S;
+			AudioStream Stream = StreamPlayer.Stream;
+			StreamPlayer.Stop(); StreamPlayer.Stream = Stream;
 			StageWorld.PlayGenerator Generator = (StageWorld.PlayGenerator)StageWorld.Instance.StageGeneratorInstance.Generator;
 			SceneTreeTimer Timer = GetTree().CreateTimer((1000 - PausedOriginalTime) / 1000.0f, false);
 			Timer.Timeout += () => { if (Generator.Timer == Timer) StreamPlayer.Play(0); };

@@ -132,8 +132,8 @@ public partial class StageSync : Control {
 			var notes = new List<StageNote>();
 			for (int i = 0; i < n; ++i) {
 				int noteFrame = (i+1)*GenSpeed + GenSpeed*(int)Mathf.Floor(from/GenSpeed);
-				bool odd = (i + (int)Mathf.Floor(from / GenSpeed)) % 2 == 0;
-				var note = Instance.NewNote(noteFrame, odd, odd);
+				bool left = (i + (int)Mathf.Floor(from / GenSpeed)) % 2 == 0;
+				var note = Instance.NewNote(noteFrame, left, left);
 				notes.Add(note);
 			}
 			

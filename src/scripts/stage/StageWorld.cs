@@ -108,11 +108,11 @@ public partial class StageWorld : Node2D
 		public int CurrentTimeFrame()
 		{
 			// Gets the timing accurately as possible including system delay.
-			double GetPlaybackPosition = Player.GetPlaybackPosition() + AudioServer.GetTimeSinceLastMix() - AudioServer.GetOutputLatency();
-			GetPlaybackPosition = Math.Max(GetPlaybackPosition,PreviousPlaybackPosition);
-			PreviousPlaybackPosition = GetPlaybackPosition;
+			double PlaybackPosition = Player.GetPlaybackPosition() + AudioServer.GetTimeSinceLastMix() - AudioServer.GetOutputLatency();
+			PlaybackPosition = Math.Max(PlaybackPosition,PreviousPlaybackPosition);
+			PreviousPlaybackPosition = PlaybackPosition;
 			// Milliseconds frame conversion.
-			double TimeFrame = GetPlaybackPosition * 1000d - 1000 + 1000 - Timer.TimeLeft * 1000d;
+			double TimeFrame = PlaybackPosition * 1000d - 1000 + 1000 - Timer.TimeLeft * 1000d;
 			return (int)TimeFrame;
 		}
 		
