@@ -314,7 +314,7 @@ public partial class Main : Control
 
 	public override void _UnhandledKeyInput(InputEvent @event)
 	{
-		base._UnhandledInput(@event);
+		base._UnhandledKeyInput(@event);
 
 		if (@event is InputEventKey eventKey && eventKey.Keycode == Key.Escape && eventKey.IsReleased())
 		{

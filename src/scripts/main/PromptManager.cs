@@ -106,7 +106,7 @@ public partial class PromptManager : Control
     // Solution For touch outside the prompt
     public override void _GuiInput(InputEvent @event)
     {
-        base._Input(@event);
+        base._GuiInput(@event);
 
         if (Visible && @event is InputEventScreenTouch { Pressed: false })
         {
