@@ -8,7 +8,7 @@ using Tap = IslandOfCalrator.Stage.StageGenerator.TapEnum;
 
 namespace IslandOfCalrator.Tests;
 
-/// <summary>The rules the jobs rest on, through the game's own classes.</summary>
+/// <summary>The game's rules: judging, score and combo, map gates, charts, kept settings and saves, through its own classes.</summary>
 public class RulesTests : GameTest
 {
 	StageWorld NewStageWorld()
