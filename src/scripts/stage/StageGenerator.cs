@@ -208,9 +208,9 @@ public partial class StageGenerator : Control
 
             for (int i = 0; i < count; i++)
             {
-                float timeFrame = (i + 1) * GenSpeed + GenSpeed * (int)Mathf.Floor(from / GenSpeed);
+                int timeFrame = (i + 1) * GenSpeed + GenSpeed * (int)Mathf.Floor(from / GenSpeed);
                 bool left = ((i + (int)Mathf.Floor(from / GenSpeed)) % 2) == 0;
-                var note = Instance.NewNote((int)timeFrame, left, left);
+                var note = Instance.NewNote(timeFrame, left, left);
                 items.Add(note);
             }
 
