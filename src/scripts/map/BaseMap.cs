@@ -10,20 +10,20 @@ public abstract partial class BaseMap : Node2D
 {
 #pragma warning disable CS8618
 #pragma warning disable CA2211
-    [Export(PropertyHint.None)] public string MusicClipName;
+    [Export] public string MusicClipName;
 
     [Export]
     public bool ScaleOnX = true;
 
     [Export] public Sprite2D MapSprite;
 
-    [Export(PropertyHint.None)] public Area2D MapGateNode;
+    [Export] public Area2D MapGateNode;
 
-    [Export(PropertyHint.None)] public Player.Player Player;
+    [Export] public Player.Player Player;
 
-    [Export(PropertyHint.None)] public Resource ShadowMask;
+    [Export] public Resource ShadowMask;
 
-    [Export(PropertyHint.None)] public ShaderMaterial PolygonMaskMaterial;
+    [Export] public ShaderMaterial PolygonMaskMaterial;
 
 #pragma warning restore CA2211
 #pragma warning restore CS8618
