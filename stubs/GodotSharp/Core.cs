@@ -21,7 +21,6 @@ public class ExportSubgroupAttribute(string name, string prefix = "") : Attribut
 public class GlobalClassAttribute : Attribute { }
 public class ToolAttribute : Attribute { }
 public class SignalAttribute : Attribute { }
-public class ScriptPathAttribute(string path) : Attribute { public string Path => path; }
 
 public sealed class StringName(string name)
 {

@@ -5,7 +5,6 @@ using System.Linq;
 
 namespace IslandOfCalrator.Stage;
 
-[ScriptPath("res://scripts/stage/StageGenerator.cs")]
 public partial class StageGenerator : Control
 {
 

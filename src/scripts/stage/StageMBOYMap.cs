@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace IslandOfCalrator.Stage;
 
-[GlobalClass, ScriptPath("res://scripts/stage/StageMBOYMap.cs")]
+[GlobalClass]
 public partial class StageMBOYMap : Json
 {
 
