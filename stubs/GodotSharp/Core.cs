@@ -372,7 +372,6 @@ public static class Mathf
 	public static float Abs(float s) => Math.Abs(s);
 	public static int Abs(int s) => Math.Abs(s);
 	public static int CeilToInt(double s) => (int)Math.Ceiling(s);
-	public static float Floor(float s) => MathF.Floor(s);
 	public static int FloorToInt(float s) => (int)MathF.Floor(s);
 	public static float LinearToDb(float linear) => MathF.Log(linear) * 8.6858896380650365530225783783321f;
 	public static double Max(double a, double b) => Math.Max(a, b);

@@ -98,7 +98,7 @@ public partial class StageGenerator : Control
         }
 
         var currentTimeFrame = Generator.CurrentTimeFrame() + NoteOffset;
-        var endTimeFrame = (int)Mathf.Floor(currentTimeFrame + 1000 + NoteSpeedOffset);
+        var endTimeFrame = currentTimeFrame + 1000 + NoteSpeedOffset;
 
         //Delete notes that have been passed.
         Notes.RemoveAll(note => note.Tapped && currentTimeFrame > note.TimeFrame);
@@ -130,7 +130,7 @@ public partial class StageGenerator : Control
         if (Generator == null) return;
 
         var currentTimeFrame = Generator.CurrentTimeFrame() + NoteOffset;
-        var endTimeFrame = (int)Mathf.Floor(currentTimeFrame + 1000 + NoteSpeedOffset);
+        var endTimeFrame = currentTimeFrame + 1000 + NoteSpeedOffset;
 
         var notes = Generator.FetchNotes(currentTimeFrame, endTimeFrame);
 
@@ -202,13 +202,13 @@ public partial class StageGenerator : Control
 
         public List<StageNote> FetchNotes(int from, int to)
         {
-            var count = (int)Mathf.Floor(to / GenSpeed) - (int)Mathf.Floor(from / GenSpeed);
+            var count = to / GenSpeed - from / GenSpeed;
             var items = new List<StageNote>();
 
             for (int i = 0; i < count; i++)
             {
-                int timeFrame = (i + 1) * GenSpeed + GenSpeed * (int)Mathf.Floor(from / GenSpeed);
-                bool left = ((i + (int)Mathf.Floor(from / GenSpeed)) % 2) == 0;
+                int timeFrame = (i + 1) * GenSpeed + GenSpeed * (from / GenSpeed);
+                bool left = ((i + from / GenSpeed) % 2) == 0;
                 var note = Instance.NewNote(timeFrame, left, left);
                 items.Add(note);
             }

@@ -128,11 +128,11 @@ public partial class StageSync : Control {
 		/// Generates the notes between the two time frames.
 		public List<StageNote> FetchNotes(int from, int to) {
 			// generates a note every GenSpeed ms
-			int n = (int)Mathf.Floor(to / GenSpeed) - (int)Mathf.Floor(from / GenSpeed);
+			int n = to / GenSpeed - from / GenSpeed;
 			var notes = new List<StageNote>();
 			for (int i = 0; i < n; ++i) {
-				int noteFrame = (i+1)*GenSpeed + GenSpeed*(int)Mathf.Floor(from/GenSpeed);
-				bool left = (i + (int)Mathf.Floor(from / GenSpeed)) % 2 == 0;
+				int noteFrame = (i+1)*GenSpeed + GenSpeed*(from/GenSpeed);
+				bool left = (i + from / GenSpeed) % 2 == 0;
 				var note = Instance.NewNote(noteFrame, left, left);
 				notes.Add(note);
 			}
